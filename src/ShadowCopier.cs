@@ -54,8 +54,7 @@ namespace Jalvimex.Subversion.ShadowCopy
 
         public void Start()
         {
-            _thread = new Thread(Poll);
-            _thread.IsBackground = true;
+            _thread = new Thread(Poll) { IsBackground = true };
             _thread.Start();
         }
 
@@ -85,9 +84,6 @@ namespace Jalvimex.Subversion.ShadowCopy
             while (!_stopping.WaitOne(_pollMilliseconds));
         }
 
-        /// <summary>
-        /// Brings the shadow copy of one repository to its newest revision when that changed.
-        /// </summary>
         private void Copy(string repository)
         {
             string name = Path.GetFileName(repository);
@@ -114,10 +110,7 @@ namespace Jalvimex.Subversion.ShadowCopy
 
         private static string Run(string fileName, string arguments)
         {
-            ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
+            ProcessStartInfo info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 
             using (Process process = Process.Start(info))
             {
@@ -126,7 +119,7 @@ namespace Jalvimex.Subversion.ShadowCopy
                 process.WaitForExit();
 
                 if (process.ExitCode != 0)
-                    throw new InvalidOperationException(fileName + " exited with " + process.ExitCode + ": " + error.Trim());
+                    throw new InvalidOperationException(error.Trim());
 
                 return output;
             }
