@@ -60,6 +60,7 @@ public class Tests : SVNShadowCopyService
         Assert.Equal("one", ShadowCopy("one"));
         Commit("two");
         Assert.Equal("two", ShadowCopy("two"));
+        Thread.Sleep(1000);
         process.Kill();
         string output = process.StandardOutput.ReadToEnd();
         Assert.Contains("repository is at revision 2.", output);
