@@ -96,6 +96,7 @@ namespace Jalvimex.Subversion.ShadowCopy
             catch (Exception ex)
             {
                 ShadowCopier.Logger.LogEvent("SVNShadowCopyService.OnStart", "The SVN Shadow Copy service failed to start:" + Environment.NewLine + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
         }
 

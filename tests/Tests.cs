@@ -54,6 +54,9 @@ public class Tests : SVNShadowCopyService
     {
         string exe = _folder + "/SVNShadowCopyService.exe";
         File.Copy(typeof(SVNShadowCopyService).Assembly.Location, exe);
+        Process failed = Process.Start(exe, "-cl");
+        failed.WaitForExit();
+        Assert.NotEqual(0, failed.ExitCode);
         Configure(ConfigurationManager.OpenExeConfiguration(exe));
         Commit("one");
         Process process = Process.Start(new ProcessStartInfo(exe, "-cl") { UseShellExecute = false, RedirectStandardOutput = true });
