@@ -14,22 +14,22 @@ namespace Jalvimex.Subversion.ShadowCopy
         static void Main(string[] args)
         {
             ServiceBase[] ServicesToRun;
-            SVNShadowCopyService foo = new SVNShadowCopyService();
+            SVNShadowCopyService service = new SVNShadowCopyService();
 
             foreach(string arg in args)
             {
                 // Matches the switch exactly and case-sensitively; any other argument is ignored.
                 if (arg == "-cl")
-                    foo.CommandLine = true;
+                    service.CommandLine = true;
             }
 
-            if(foo.CommandLine)
+            if(service.CommandLine)
             {
-                foo.StartCommandLineProgram();
+                service.StartCommandLineProgram();
             }
             else
             {
-                ServicesToRun = new ServiceBase[] { foo };
+                ServicesToRun = new ServiceBase[] { service };
                 ServiceBase.Run(ServicesToRun);
             }
         }
